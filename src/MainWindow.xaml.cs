@@ -29,10 +29,19 @@ namespace WpfApplication1
             if (_IsRun)
                 return;
 
-            // Throws on empty or non-numeric port text before anything starts.
-            int port = Convert.ToInt32(txtPort.Text.Trim());
-            _TcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
-            _TcpListener.Start();
+            // Empty, non-numeric or busy port: log why and start nothing.
+            int port;
+            try
+            {
+                port = Convert.ToInt32(txtPort.Text.Trim());
+                _TcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
+                _TcpListener.Start();
+            }
+            catch (Exception ex)
+            {
+                Print($"Listener error: {ex.Message}");
+                return;
+            }
 
             _IsRun = true;
             Print($"Listener ({port}) was started");
@@ -42,11 +51,18 @@ namespace WpfApplication1
                 {
                     if (_TcpClient == null)
                     {
-                        // Blocks until a device connects; only one client is ever accepted, since
-                        // _TcpClient is never reset to null.
+                        // Blocks until a device connects; _TcpClient is reset to null when it disconnects.
                         _TcpClient = _TcpListener.AcceptTcpClient();
                         Print("A new connected! remote:" + _TcpClient.Client.RemoteEndPoint.ToString());
                         _NetStream = _TcpClient.GetStream();
+                    }
+
+                    // Readable with no bytes waiting: the device has closed the connection.
+                    if (_TcpClient.Client.Poll(0, SelectMode.SelectRead) && _TcpClient.Available == 0)
+                    {
+                        _TcpClient.Close();
+                        _TcpClient = null;
+                        continue;
                     }
 
                     // The loop polls without waiting, so while no data is pending it spins
@@ -107,7 +123,7 @@ namespace WpfApplication1
                 }
             }
             catch (Exception)
-            { }
+            { _Text = $"Analysis error"; }
 
             Print(_Text);
         }
