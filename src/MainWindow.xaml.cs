@@ -69,12 +69,10 @@ namespace WpfApplication1
                     // continuously on this thread.
                     if (_TcpClient.Connected && _NetStream.DataAvailable)
                     {
-                        byte[] pBuffer = null;
-
                         // The buffer is sized to the bytes already received, so one read may hold
                         // part of a message or several messages; Analysis sees exactly what
                         // arrived.
-                        pBuffer = new byte[_TcpClient.Available];
+                        byte[] pBuffer = new byte[_TcpClient.Available];
                         _NetStream.Read(pBuffer, 0, pBuffer.Length);
                         string hex = BitConverter.ToString(pBuffer, 0, pBuffer.Length).Replace("-", "");
                         string ascii = "";
