@@ -102,7 +102,7 @@ namespace WpfApplication1
         public void Analysis(byte[] data)
         {
             // Any exception from decoding is swallowed, leaving this text as the logged result.
-            string _Text = $"Analysis error";
+            string _Text = "Analysis error";
             try
             {
                 var device06 = new Generic().Analysis(data);
@@ -121,7 +121,7 @@ namespace WpfApplication1
                 }
             }
             catch (Exception)
-            { _Text = $"Analysis error"; }
+            { _Text = "Analysis error"; }
 
             Print(_Text);
         }
