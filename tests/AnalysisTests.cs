@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TZONE.AVL11.Protocols;
 using Xunit;
 
 namespace TZONE.AVL11.Protocols.Tests
